@@ -7,7 +7,7 @@ namespace MDEditor;
 /// Per-user settings live in one JSON file under local app data. Properties missing from the file
 /// keep the defaults below.
 /// </summary>
-public class AppSettings
+public partial class AppSettings
 {
     private static readonly string SettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -29,11 +29,6 @@ public class AppSettings
     public List<string> RecentFiles { get; set; } = new();
     public string LastUpdateCheckDate { get; set; } = "";
     public string IgnoredUpdateVersion { get; set; } = "";
-
-    public static AppSettings Load()
-    {
-        return LoadRaw();
-    }
 
     private static AppSettings LoadRaw()
     {
