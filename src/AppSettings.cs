@@ -1,12 +1,15 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace MDEditor;
 
 /// <summary>
 /// Per-user settings live in one JSON file under local app data. Properties missing from the file
-/// keep the defaults below.
+/// keep the defaults below. The unsaved window position is NaN, which JSON numbers can't hold
+/// unless named literals are allowed.
 /// </summary>
+[JsonNumberHandling(JsonNumberHandling.AllowNamedFloatingPointLiterals)]
 public partial class AppSettings
 {
     private static readonly string SettingsPath = Path.Combine(

@@ -79,6 +79,7 @@ public partial class MainWindow
 
     private void OnUndo(object sender, RoutedEventArgs e)
     {
+        Telemetry.ReportEvent(_settings, "command_undo");
         if (_sourceMode)
         {
             WebView.CoreWebView2.ExecuteScriptAsync("window.editorApi.sourceUndo()");
@@ -93,6 +94,7 @@ public partial class MainWindow
 
     private void OnRedo(object sender, RoutedEventArgs e)
     {
+        Telemetry.ReportEvent(_settings, "command_redo");
         if (_sourceMode)
         {
             WebView.CoreWebView2.ExecuteScriptAsync("window.editorApi.sourceRedo()");
@@ -117,6 +119,7 @@ public partial class MainWindow
             string selection = document.RootElement.GetProperty("text").GetString() ?? string.Empty;
             if (selection.Length > 0)
             {
+                Telemetry.ReportEvent(_settings, "command_cut");
                 System.Windows.Clipboard.SetText(selection);
             }
 
@@ -139,6 +142,7 @@ public partial class MainWindow
             return;
         }
 
+        Telemetry.ReportEvent(_settings, "command_cut");
         // The clipboard is filled before cutSelection runs, so the text is captured before the
         // editor removes it.
         System.Windows.Clipboard.SetText(selected);
@@ -155,6 +159,7 @@ public partial class MainWindow
             string selection = document.RootElement.GetProperty("text").GetString() ?? string.Empty;
             if (selection.Length > 0)
             {
+                Telemetry.ReportEvent(_settings, "command_copy");
                 System.Windows.Clipboard.SetText(selection);
             }
             return;
@@ -169,6 +174,7 @@ public partial class MainWindow
         string selected = System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? string.Empty;
         if (!string.IsNullOrEmpty(selected))
         {
+            Telemetry.ReportEvent(_settings, "command_copy");
             System.Windows.Clipboard.SetText(selected);
         }
     }
@@ -179,6 +185,7 @@ public partial class MainWindow
         {
             if (System.Windows.Clipboard.ContainsText())
             {
+                Telemetry.ReportEvent(_settings, "command_paste");
                 WebView.CoreWebView2.ExecuteScriptAsync(
                     "window.editorApi.sourceReplaceSelection(" +
                     JsonSerializer.Serialize(System.Windows.Clipboard.GetText()) + ")");
@@ -191,6 +198,7 @@ public partial class MainWindow
         // Source view inserts the clipboard text unchanged.
         if (_editorReady && System.Windows.Clipboard.ContainsText())
         {
+            Telemetry.ReportEvent(_settings, "command_paste");
             // Normalize the pasted text and repair Mermaid blocks before inserting it.
             string paste = MarkdownMermaidRepairer.Repair(
                 MarkdownImportNormalizer.Normalize(System.Windows.Clipboard.GetText()));
@@ -201,6 +209,7 @@ public partial class MainWindow
 
     private void OnSelectAll(object sender, RoutedEventArgs e)
     {
+        Telemetry.ReportEvent(_settings, "command_select_all");
         if (_sourceMode)
         {
             WebView.CoreWebView2.ExecuteScriptAsync("window.editorApi.sourceSelectAll()");
@@ -220,32 +229,34 @@ public partial class MainWindow
         {
             // The heading level comes from the item's Tag, so a Tag of "3" inserts "### ". A Tag
             // that is not an integer inserts nothing.
+            Telemetry.ReportEvent(_settings, "command_heading_" + level);
             InsertAsync(new string('#', level) + " ");
         }
     }
 
-    private void OnBlockquote(object sender, RoutedEventArgs e) => InsertAsync("> ");
+    private void OnBlockquote(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_blockquote"); InsertAsync("> "); }
 
-    private void OnBulletList(object sender, RoutedEventArgs e) => InsertAsync("- ");
+    private void OnBulletList(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_bullet_list"); InsertAsync("- "); }
 
-    private void OnOrderedList(object sender, RoutedEventArgs e) => InsertAsync("1. ");
+    private void OnOrderedList(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_ordered_list"); InsertAsync("1. "); }
 
-    private void OnCodeBlock(object sender, RoutedEventArgs e) => InsertAsync("```\n\n```\n");
+    private void OnCodeBlock(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_code_block"); InsertAsync("```\n\n```\n"); }
 
-    private void OnHorizontalRule(object sender, RoutedEventArgs e) => InsertAsync("\n---\n");
+    private void OnHorizontalRule(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_horizontal_rule"); InsertAsync("\n---\n"); }
 
-    private void OnBold(object sender, RoutedEventArgs e) => WrapSelectionAsync("**", "**", "加粗");
+    private void OnBold(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_bold"); WrapSelectionAsync("**", "**", "加粗"); }
 
-    private void OnItalic(object sender, RoutedEventArgs e) => WrapSelectionAsync("*", "*", "斜体");
+    private void OnItalic(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_italic"); WrapSelectionAsync("*", "*", "斜体"); }
 
-    private void OnStrikethrough(object sender, RoutedEventArgs e) => WrapSelectionAsync("~~", "~~", "删除线");
+    private void OnStrikethrough(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_strikethrough"); WrapSelectionAsync("~~", "~~", "删除线"); }
 
-    private void OnInlineCode(object sender, RoutedEventArgs e) => WrapSelectionAsync("`", "`", "代码");
+    private void OnInlineCode(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_inline_code"); WrapSelectionAsync("`", "`", "代码"); }
 
-    private void OnInlineMath(object sender, RoutedEventArgs e) => WrapSelectionAsync("$", "$", "E=mc^2");
+    private void OnInlineMath(object sender, RoutedEventArgs e) { Telemetry.ReportEvent(_settings, "command_inline_math"); WrapSelectionAsync("$", "$", "E=mc^2"); }
 
     private void OnBlockMath(object sender, RoutedEventArgs e)
     {
+        Telemetry.ReportEvent(_settings, "command_block_math");
         if (_sourceMode)
         {
             // Source view gets the literal $$ block text. The rich view asks the editor to create

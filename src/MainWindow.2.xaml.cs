@@ -28,14 +28,7 @@ namespace MDEditor;
 public partial class MainWindow : Window
 {
     private bool _showRuler;
-    [DllImport("dwmapi.dll")]
-    private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int attrValue, int attrSize);
-    private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
 
-    private string? _currentFile;
-    private string? _startupFile;
-    private Task<string>? _startupTextTask;
-    private DocumentWindowRegistry? _documentRegistry;
     private readonly List<int> _sourceLineStarts = new() { 0 };
     private int _lastRibbonTabIndex = 1;
     private readonly DispatcherTimer _ribbonHoverCloseTimer = new()
@@ -44,15 +37,10 @@ public partial class MainWindow : Window
     };
     private bool _documentOpen = true;
     private readonly TaskCompletionSource<bool> _editorReadySignal = new();
-    private bool _editorReady;
-    private bool _dark;
     private string _pageTheme = "light";
     private double _zoomFactor = 1.0;
-    private bool _zoomReady;
     private double _bodyFontSize = 15;
     private double _pageWidth = 680;
-    private readonly AppSettings _settings;
-    private readonly DateTimeOffset _sessionStartedAt = DateTimeOffset.UtcNow;
 
     private void ApplyPageTheme(string theme)
     {

@@ -182,7 +182,13 @@ namespace MDEditor {
             }
             this._ribbonHoverCloseTimer.Stop();
             if ((this.RibbonTabs.SelectedIndex != index)) {
-                this.RibbonTabs.SelectedIndex = index;
+                this._ribbonHoverChangingSelection = true;
+                try {
+                    this.RibbonTabs.SelectedIndex = index;
+                }
+                finally {
+                    this._ribbonHoverChangingSelection = false;
+                }
                 return;
             }
             if ((this.RibbonFlyout.IsOpen == false)) {
@@ -218,7 +224,7 @@ namespace MDEditor {
                 return;
             }
             for (System.Windows.DependencyObject node = source; (node != null); node = GetVisualOrLogicalParent(node)) {
-                if ((node == this.RibbonTabs)) {
+                if ((node == this.RibbonTabs) || (node == this.RibbonFlyoutSurface)) {
                     return;
                 }
             }
@@ -370,6 +376,7 @@ namespace MDEditor {
             this._replaceWindow = window;
             window.FindText = this.TopSearchBox.Text;
             window.FindChanged += (string value) => { if (TopSearchBox.Text != value) TopSearchBox.Text = value; };
+            window.Deactivated += OnWindowDeactivated;
             window.FindNextRequested += () => FindInDocument(window.FindText);
             window.ReplaceRequested += ReplaceOne;
             window.ReplaceAllRequested += () => _ = ReplaceAllAsync();

@@ -54,7 +54,7 @@ public partial class MainWindow
     void OnThemeWarm(object sender, RoutedEventArgs e) => SelectTheme("warm");
     void OnThemeDark(object sender, RoutedEventArgs e) => SelectTheme("dark");
     void OnThemeMidnight(object sender, RoutedEventArgs e) => SelectTheme("midnight");
-    void SelectTheme(string theme) { ApplyPageTheme(theme); _settings.PageTheme = _pageTheme; _settings.Dark = _dark; _settings.Save(); }
+    void SelectTheme(string theme) { Telemetry.ReportEvent(_settings, $"theme_{theme}"); ApplyPageTheme(theme); _settings.PageTheme = _pageTheme; _settings.Dark = _dark; _settings.Save(); }
     // 应用页面主题：同步菜单勾选、界面资源色、启动预览与编辑器主题
     void ApplyPageTheme(string theme)
     {

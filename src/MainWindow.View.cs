@@ -11,6 +11,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Math;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using OfficeMath = DocumentFormat.OpenXml.Math.OfficeMath;
 namespace MDEditor;
 public partial class MainWindow
 {

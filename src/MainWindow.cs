@@ -136,6 +136,7 @@ public partial class MainWindow : Window
             ToggleOutline();
         UpdateTitle();
         RefreshRecentMenu();
+        Telemetry.ReportLaunch(_settings);
         UpdateChecker.CheckAsync(this,_settings);
     }
 

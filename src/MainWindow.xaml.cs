@@ -26,6 +26,19 @@ namespace MDEditor
         double _zoomFactor = 1.0;
         double _bodyFontSize = 15;
         double _pageWidth = 680;
+        [DllImport("dwmapi.dll")]
+        private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int attrValue, int attrSize);
+        private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
+
+        private string? _currentFile;
+        private string? _startupFile;
+        private Task<string>? _startupTextTask;
+        private DocumentWindowRegistry? _documentRegistry;
+        private bool _editorReady;
+        private bool _dark;
+        private bool _zoomReady;
+        private readonly AppSettings _settings;
+        private readonly DateTimeOffset _sessionStartedAt = DateTimeOffset.UtcNow;
 
         // 构造函数：初始化界面与窗口事件
         public MainWindow() : this(null)

@@ -21,7 +21,8 @@ public sealed class TelemetryEvent
 
 public static class Telemetry
 {
-    private const string ReportUrl = "https://updates.example/software/MD-Editor/report";
+    private static readonly string ReportUrl =
+        (Environment.GetEnvironmentVariable("MDEDITOR_UPDATE_SERVER") ?? "https://updates.example") + "/software/MD-Editor/report";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
     /// <summary>
     /// Taken with a zero wait, so at most one flush loop runs and other callers return at once

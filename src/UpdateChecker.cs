@@ -6,7 +6,8 @@ namespace MDEditor;
 
 public static class UpdateChecker
 {
-    private const string CheckUrl = "https://updates.example/software/MD-Editor";
+    private static readonly string CheckUrl =
+        (Environment.GetEnvironmentVariable("MDEDITOR_UPDATE_SERVER") ?? "https://updates.example") + "/software/MD-Editor";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
 
     /// <summary>

@@ -42,7 +42,8 @@ public static partial class MediaWikiExporter
                 }
                 continue;
             }
-            // Lines inside a fence are copied unchanged, with no inline formatting.
+            // Lines inside a fence are copied unchanged, with no inline formatting. An unclosed fence
+            // at the end of the input is never flushed, so its lines are dropped.
             if (inCode) { codeLines.Add(line); continue; }
 
             // 空行
@@ -75,7 +76,8 @@ public static partial class MediaWikiExporter
                 foreach (var c in row)
                 {
                     // A backtick toggles code mode, so the pipe in `a|b` stays inside the cell;
-                    // the backtick itself is kept for InlineFormat.
+                    // the backtick itself is kept for InlineFormat. An odd backtick count leaves the
+                    // rest of the row in one cell.
                     if (c == '`') { inCellCode = !inCellCode; cell.Append(c); continue; }
                     if (c == '|' && !inCellCode) { cells.Add(cell.ToString().Trim()); cell.Clear(); continue; }
                     cell.Append(c);

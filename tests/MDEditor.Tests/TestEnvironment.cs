@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Xunit;
 
 namespace MDEditor.Tests;
 
@@ -17,6 +18,7 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        Environment.SetEnvironmentVariable("MDEDITOR_UPDATE_SERVER", $"http://127.0.0.1:{TelemetryTests.Port}");
     }
 }
 
