@@ -365,15 +365,15 @@ public static partial class WordExporter
         catch
         {
             // Fallback: show the raw LaTeX between $ signs in a math font
-            var p = new Paragraph(new ParagraphProperties(
-                new Justification { Val = JustificationValues.Center }
-            ))
-            {
+            var p = new Paragraph(
+                new ParagraphProperties(
+                    new Justification { Val = JustificationValues.Center }
+                ),
                 new Run(
                     new RunProperties(new RunFonts { Ascii = "Cambria Math", HighAnsi = "Cambria Math" }),
                     MakeText($"${latex}$")
                 )
-            };
+            );
             body.Append(p);
         }
     }
@@ -457,6 +457,8 @@ public static partial class WordExporter
         row.Append(cell);
         table.Append(row);
         body.Append(table);
+        // Separates the table from whatever follows, so a table right after the code stays apart.
+        body.Append(new Paragraph());
     }
 
     private static void AddHeading(Body body, string text, int level, int id)
