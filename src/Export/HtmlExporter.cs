@@ -27,6 +27,11 @@ public static class HtmlExporter
         th { background: #f6f8fa; }
         hr { border: 0; border-top: 1px solid #d0d7de; }
         .katex-display { overflow-x: auto; overflow-y: hidden; }
+        .hljs-comment, .hljs-quote { color: #6a737d; font-style: italic; }
+        .hljs-keyword, .hljs-selector-tag, .hljs-literal, .hljs-type, .hljs-meta { color: #d73a49; }
+        .hljs-string, .hljs-regexp, .hljs-attr, .hljs-symbol { color: #032f62; }
+        .hljs-number, .hljs-built_in, .hljs-variable, .hljs-params { color: #005cc5; }
+        .hljs-title, .hljs-section, .hljs-name, .hljs-selector-class { color: #6f42c1; }
         """;
 
     const string PrintCss = """
