@@ -8,16 +8,9 @@ namespace MDEditor;
 /// </summary>
 public static class FluentIcons
 {
-    static Geometry Parse(string data)
-    {
-        var geometry = Geometry.Parse(data);
-        geometry.Freeze();
-        return geometry;
-    }
-
     /// <summary>Two overlapping squares: the restore glyph shown while maximized.</summary>
-    public static Geometry SquareMultiple { get; } = Parse("M0 2H8V10H0Z M1 3V9H7V3Z M2 0H10V8H9V1H2Z");
+    public static Geometry SquareMultiple { get; } = LucideIcons.Parse("M0 2H8V10H0Z M1 3V9H7V3Z M2 0H10V8H9V1H2Z");
 
     /// <summary>One square: the maximize glyph.</summary>
-    public static Geometry FullScreenMaximize { get; } = Parse("M0 0H10V10H0Z M1 1V9H9V1Z");
+    public static Geometry FullScreenMaximize { get; } = LucideIcons.Parse("M0 0H10V10H0Z M1 1V9H9V1Z");
 }

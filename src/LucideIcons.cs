@@ -11,7 +11,7 @@ public static class LucideIcons
     /// Frozen geometries are read-only, so one instance can be shared across threads and by many
     /// Path elements.
     /// </summary>
-    static Geometry Parse(string data)
+    internal static Geometry Parse(string data)
     {
         var geometry = Geometry.Parse(data);
         geometry.Freeze();

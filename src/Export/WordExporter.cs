@@ -637,16 +637,7 @@ public static partial class WordExporter
         int tableWidth = rows.Max(row => row.Sum(cell => cell.Span));
         // Twips per column: 9000 / 3 = 3000, while 9000 / 10 = 900 is raised to 1200.
         int width = Math.Max(1200, 9000 / tableWidth);
-        var table = new Table(new TableProperties(
-            new TableWidth { Width = "5000", Type = TableWidthUnitValues.Pct },
-            new TableBorders(
-                new TopBorder { Val = BorderValues.Single, Size = 4 },
-                new LeftBorder { Val = BorderValues.Single, Size = 4 },
-                new BottomBorder { Val = BorderValues.Single, Size = 4 },
-                new RightBorder { Val = BorderValues.Single, Size = 4 },
-                new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4 },
-                new InsideVerticalBorder { Val = BorderValues.Single, Size = 4 }
-            )));
+        var table = new Table(GridTableProperties());
         table.Append(new TableGrid(Enumerable.Range(0, tableWidth).Select(_ => new GridColumn { Width = width.ToString() })));
 
         // Keyed by starting column. Holds how many more rows a rowspan covers and its colspan.
