@@ -42,8 +42,7 @@ public static partial class MediaWikiExporter
                 }
                 continue;
             }
-            // Lines inside a fence are copied unchanged, with no inline formatting. An unclosed fence
-            // at the end of the input is never flushed, so its lines are dropped.
+            // Lines inside a fence are copied unchanged, with no inline formatting.
             if (inCode) { codeLines.Add(line); continue; }
 
             // 空行
@@ -76,8 +75,7 @@ public static partial class MediaWikiExporter
                 foreach (var c in row)
                 {
                     // A backtick toggles code mode, so the pipe in `a|b` stays inside the cell;
-                    // the backtick itself is kept for InlineFormat. An odd backtick count leaves the
-                    // rest of the row in one cell.
+                    // the backtick itself is kept for InlineFormat.
                     if (c == '`') { inCellCode = !inCellCode; cell.Append(c); continue; }
                     if (c == '|' && !inCellCode) { cells.Add(cell.ToString().Trim()); cell.Clear(); continue; }
                     cell.Append(c);
