@@ -27,6 +27,7 @@ public static class LatexToOmml
         ["infty"] = "∞", ["approx"] = "≈", ["equiv"] = "≡", ["div"] = "÷", ["in"] = "∈",
         ["to"] = "→", ["rightarrow"] = "→", ["leftarrow"] = "←", ["Rightarrow"] = "⇒",
         ["cdots"] = "⋯", ["ldots"] = "…", ["sum"] = "∑", ["prod"] = "∏", ["int"] = "∫",
+        ["dots"] = "…", ["vdots"] = "⋮", ["ddots"] = "⋱",
         ["iint"] = "∬", ["oint"] = "∮", ["sqrt"] = "√", ["quad"] = "\u2003", ["qquad"] = "\u2003\u2003",
         [","] = "\u2009", [";"] = "\u2005", [" "] = " ", ["!"] = "",
         ["{"] = "{", ["}"] = "}", ["|"] = "‖", ["%"] = "%", ["$"] = "$", ["#"] = "#", ["&"] = "&", ["_"] = "_",
@@ -37,13 +38,20 @@ public static class LatexToOmml
     private static readonly HashSet<string> Functions =
         ["sin", "cos", "tan", "cot", "sec", "csc", "log", "ln", "exp", "lim", "max", "min", "det"];
 
+    /// <summary>Accents drawn over their argument, with the combining character Office Math draws.</summary>
+    private static readonly Dictionary<string, string> Accents = new()
+    {
+        ["vec"] = "\u20D7", ["hat"] = "\u0302", ["bar"] = "\u0305", ["tilde"] = "\u0303", ["dot"] = "\u0307", ["ddot"] = "\u0308"
+    };
+
     /// <summary>The environments known, with the brackets drawn around their grid.</summary>
     private static readonly Dictionary<string, (string Begin, string End)?> Environments = new()
     {
         ["cases"] = ("{", ""),
         ["matrix"] = null,
         ["pmatrix"] = ("(", ")"),
-        ["bmatrix"] = ("[", "]")
+        ["bmatrix"] = ("[", "]"),
+        ["aligned"] = null, ["align"] = null, ["align*"] = null, ["gathered"] = null
     };
 
     /// <summary>The n-ary operators, with their limits above and below (sum, product) or beside (integrals).</summary>
@@ -111,6 +119,7 @@ public static class LatexToOmml
     {
         private int _pos;
         private string? _style;
+        private string? _script;
 
         public string ParseFormula()
         {
@@ -284,11 +293,12 @@ public static class LatexToOmml
                         : $"<m:rad><m:deg>{degree}</m:deg><m:e>{radicand}</m:e></m:rad>";
                 case "text" or "operatorname":
                     return Run(ReadRawGroup(), normalText: true);
-                case "mathbf" or "mathrm" or "mathit":
-                    var outer = _style;
-                    _style = name == "mathbf" ? "b" : name == "mathrm" ? "p" : "i";
+                case "mathbf" or "mathrm" or "mathit" or "boldsymbol" or "mathbb" or "mathcal":
+                    var outer = (_style, _script);
+                    _style = name == "mathbf" ? "b" : name == "boldsymbol" ? "bi" : name == "mathit" ? "i" : "p";
+                    _script = name == "mathbb" ? "double-struck" : name == "mathcal" ? "script" : null;
                     var styled = ParseAtom();
-                    _style = outer;
+                    (_style, _script) = outer;
                     return styled;
                 case "left":
                     var opening = ReadDelimiter();
@@ -305,6 +315,8 @@ public static class LatexToOmml
                     if (ReadRawGroup().Trim() != environment) throw new FormatException("Mismatched \\end");
                     return brackets is { } b ? Delimited(b.Begin, b.End, grid) : grid;
             }
+            if (Accents.TryGetValue(name, out var accent))
+                return $"<m:acc><m:accPr><m:chr m:val=\"{accent}\"/></m:accPr><m:e>{ParseAtom()}</m:e></m:acc>";
             if (Functions.Contains(name)) return Run(name, style: "p");
             return Symbols.TryGetValue(name, out var symbol) ? (symbol.Length == 0 ? "" : Run(symbol)) : Run(name, style: "p");
         }
@@ -347,12 +359,12 @@ public static class LatexToOmml
         private string Delimited(string begin, string end, string inner) =>
             $"<m:d><m:dPr><m:begChr m:val=\"{Escape(begin)}\"/><m:endChr m:val=\"{Escape(end)}\"/></m:dPr><m:e>{inner}</m:e></m:d>";
 
-        /// <summary>An m:r: style "b" bold, "p" upright, "i" italic; normal text for \text.</summary>
+        /// <summary>An m:r: style "b" bold, "bi" bold italic, "p" upright, "i" italic, in the current script; normal text for \text.</summary>
         private string Run(string text, bool normalText = false, string? style = null)
         {
             style ??= _style;
             string properties = normalText ? "<m:rPr><m:nor/></m:rPr>"
-                : style is null ? "" : $"<m:rPr><m:sty m:val=\"{style}\"/></m:rPr>";
+                : style is null ? "" : $"<m:rPr>{(_script is null ? "" : $"<m:scr m:val=\"{_script}\"/>")}<m:sty m:val=\"{style}\"/></m:rPr>";
             return $"<m:r>{properties}<m:t xml:space=\"preserve\">{Escape(text)}</m:t></m:r>";
         }
 

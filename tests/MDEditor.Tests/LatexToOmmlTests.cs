@@ -44,4 +44,20 @@ public class LatexToOmmlTests
             .Select(d => ((string?)d.Element(M + "begChr")!.Attribute(M + "val"), (string?)d.Element(M + "endChr")!.Attribute(M + "val"))));
         Assert.Equal(["12", "34"], root.Descendants(M + "mr").Select(row => row.Value));
     }
+
+    [Fact]
+    public void AccentsFontsDotsAndAligned_BecomeOmmlRatherThanCommandNames()
+    {
+        var xml = LatexToOmml.Convert(@"\begin{aligned} \vec{E} &= q\,\hat{n} \\ x &\in \mathbb{R}, \quad a_1, \dots, a_n \end{aligned}");
+
+        Assert.NotNull(xml);
+        var root = XElement.Parse(xml);
+        Assert.Equal([("\u20D7", "E"), ("\u0302", "n")], root.Descendants(M + "acc")
+            .Select(a => ((string)a.Descendants(M + "chr").Single().Attribute(M + "val")!, a.Element(M + "e")!.Value)));
+        Assert.Equal("double-struck", (string?)root.Descendants(M + "r").Single(r => r.Value == "R").Descendants(M + "scr").Single().Attribute(M + "val"));
+        Assert.Contains("…", root.Value);
+        Assert.Equal(2, root.Descendants(M + "mr").Count());
+        Assert.Empty(root.Descendants(M + "d"));
+        Assert.Equal("oMath", new OfficeMath(xml).LocalName);
+    }
 }
