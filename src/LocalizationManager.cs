@@ -37,7 +37,6 @@ public static class LocalizationManager
         ("WebView2 runtime was not found. The editor cannot start.", "未找到 WebView2 运行时，编辑器无法启动。"),
         ("Choose Yes to open the Microsoft download page, install the runtime, and try again.", "选择“是”打开 Microsoft 下载页面，安装运行时后重试。"),
         ("Editor startup failed", "编辑器启动失败"),
-        ("Initialization failed", "初始化失败"),
         ("Print preview could not load.", "打印预览无法加载。"),
         ("The print page timed out while loading. Please try again.", "打印页面加载超时，请重试"),
         ("The browser print engine failed to create the PDF.", "浏览器打印引擎未能生成 PDF"),

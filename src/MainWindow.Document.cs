@@ -152,7 +152,14 @@ public partial class MainWindow
     {
         _documentOpen = true;
         StartupPreview.Visibility = Visibility.Collapsed;
-        WebView.Visibility = Visibility.Visible;
+        SetEditorVisibility(Visibility.Visible);
+    }
+
+    // 后台页（File）显示时编辑器被隐藏，返回时恢复记下的可见性，所以这时只改记下的值
+    void SetEditorVisibility(Visibility visibility)
+    {
+        if (BackstagePanel.Visibility == Visibility.Visible) _webViewBeforeBackstage = visibility;
+        else WebView.Visibility = visibility;
     }
 
     // 未保存提示：是=先保存（另存为被取消则整体取消），否=放弃修改，取消=中止
@@ -235,7 +242,7 @@ public partial class MainWindow
         _currentFile = null;
         _droppedName = null;
         _shadowFallbackMarkdown = null;
-        WebView.Visibility = Visibility.Hidden;
+        SetEditorVisibility(Visibility.Hidden);
         StartupPreview.Visibility = Visibility.Collapsed;
         ClaimDocument(null);
         WordCount.Text = "";
@@ -250,7 +257,8 @@ public partial class MainWindow
             e.Cancel = true;
             if (!await ConfirmSaveChangesAsync()) return;
             _closeConfirmed = true;
-            Close();
+            // 回答“否”时上面不会让出：再次关闭须等 Closing 事件返回之后
+            Dispatcher.InvokeAsync(Close);
             return;
         }
         _closeConfirmed = true;
@@ -288,7 +296,7 @@ public partial class MainWindow
         }
         _modified = false;
         StartupPreview.Visibility = Visibility.Collapsed;
-        WebView.Visibility = Visibility.Visible;
+        SetEditorVisibility(Visibility.Visible);
         UpdateImageBase();
         UpdateTitle();
         _startupFile = null;
@@ -405,7 +413,8 @@ public partial class MainWindow
         OutlineList.Items.Clear();
         foreach (var entry in entries)
         {
-            var item = new ListBoxItem { Content = entry.Text, Padding = new Thickness(8 + 14 * Math.Max(0, entry.Level - 1), 3, 8, 3) };
+            // 内容是条目本身（显示其 Text）而不是字符串：标题是文档的文字，切换语言时不翻译
+            var item = new ListBoxItem { Content = entry, Padding = new Thickness(8 + 14 * Math.Max(0, entry.Level - 1), 3, 8, 3) };
             item.PreviewMouseLeftButtonUp += (_, _) => WebView.CoreWebView2?.ExecuteScriptAsync($"window.editorApi.scrollToHeading({entry.Idx})");
             OutlineList.Items.Add(item);
         }
@@ -462,7 +471,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            ShowLocalizedMessage(L("Print"), L("Print preview failed.") + "\n" + ex.Message, MessageBoxButton.OK, MessageBoxImage.Error);
+            ShowLocalizedMessage(L("Print"), L("Print preview failed.") + "\n" + L(ex.Message), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -486,7 +495,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             progress.Complete();
-            ShowLocalizedMessage(L("Export failed"), ex.Message, MessageBoxButton.OK, MessageBoxImage.Error);
+            ShowLocalizedMessage(L("Export failed"), L(ex.Message), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

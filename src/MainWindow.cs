@@ -484,6 +484,8 @@ public partial class MainWindow : Window
         if(_sourceMode){
             _shadowFallbackMarkdown=null;
             await SetSourceTextAsync(text);
+            // The page posts no count for source text, so the word count follows the text set here.
+            WordCount.Text=LocalizationManager.WordCount(WordRegex.Matches(text).Count,_settings.Language);
             return;
         }
         // In rich mode, text set before the editor is ready is dropped, not queued.

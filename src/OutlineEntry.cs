@@ -6,4 +6,6 @@ public class OutlineEntry
     public int Level { get; set; }
     public string Text { get; set; } = "";
     public int Idx { get; set; }
+
+    public override string ToString() => Text;
 }
