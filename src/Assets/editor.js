@@ -62,11 +62,15 @@ function select(range) {
     selection.addRange(range);
 }
 
-/** Selects the next case-insensitive literal match after the selection, wrapping at the end. */
+/** Text the view hides: previews' inner text, a node's markers (link address, math source...) unless it is expanded, fences. */
+const hidden = el => el.closest('.vditor-ir__preview, [data-type$="-open-marker"], [data-type$="-close-marker"]')
+    || el.closest('.vditor-ir__marker') && !el.closest('.vditor-ir__node--expand');
+
+/** Selects the next case-insensitive literal match, in text the view shows, after the selection, wrapping at the end. */
 function findNext(query) {
     if (!query) return false;
     const walker = document.createTreeWalker(ir(), NodeFilter.SHOW_TEXT,
-        { acceptNode: node => node.parentElement.closest('.vditor-ir__preview') ? NodeFilter.FILTER_REJECT : NodeFilter.FILTER_ACCEPT });
+        { acceptNode: node => hidden(node.parentElement) ? NodeFilter.FILTER_REJECT : NodeFilter.FILTER_ACCEPT });
     const nodes = [];
     const starts = [];
     let text = '';
@@ -111,7 +115,7 @@ function replaceSelection(text) {
     vd.vditor.ir.preventInput = false;
 }
 
-/** Inserts Markdown at the caret; a rule gets a paragraph after it, a code or math block takes the caret inside. */
+/** Inserts Markdown at the caret; a rule or table of contents gets a paragraph after it, a code or math block takes the caret inside. */
 function insert(markdown) {
     if (!editorRange()) vd.focus();
     // A snippet that starts with --- is a rule here, not a document's front matter.
@@ -120,12 +124,15 @@ function insert(markdown) {
     vd.vditor.lute.SetYamlFrontMatter(true);
     const range = editorRange();
     if (!range) return;
-    const rule = /(^|\n)---\s*$/.test(markdown) && [...ir().querySelectorAll(':scope > hr')].find(hr => range.comparePoint(hr, 0) > 0);
+    const toc = [...ir().querySelectorAll('.vditor-toc')].find(toc => toc.contains(range.startContainer));
+    // Vditor fills a table of contents only on the next input (its renderToc).
+    if (toc) toc.innerHTML = vd.vditor.outline.render(vd.vditor) || '[ToC]';
+    const block = toc || /(^|\n)---\s*$/.test(markdown) && [...ir().querySelectorAll(':scope > hr')].find(hr => range.comparePoint(hr, 0) > 0);
     const code = range.startContainer.nodeType === Node.ELEMENT_NODE
         && range.startContainer.querySelector(':scope > .vditor-ir__marker--pre code')?.firstChild;
-    if (rule) {
-        rule.insertAdjacentHTML('afterend', '<p data-block="0">\n</p>');
-        range.setStart(rule.nextSibling, 0);
+    if (block) {
+        block.insertAdjacentHTML('afterend', '<p data-block="0">\n</p>');
+        range.setStart(block.nextSibling, 0);
         range.collapse(true);
     } else if (code) {
         range.setStart(code, 0);
@@ -203,6 +210,14 @@ function svgToPng(svg) {
 
 async function exportHtml(forPrint) {
     const box = documentHtml(forPrint);
+    // Lute writes the table of contents for the editor: entries as spans aimed at the editor's heading ids.
+    box.querySelectorAll('.vditor-toc').forEach(toc => ['contenteditable', 'data-block', 'data-type'].forEach(name => toc.removeAttribute(name)));
+    box.querySelectorAll('.vditor-toc span[data-target-id]').forEach(span => {
+        const link = document.createElement('a');
+        link.setAttribute('href', '#' + span.dataset.targetId.replace(/^ir-/, ''));
+        link.append(...span.childNodes);
+        span.replaceWith(link);
+    });
     const maths = box.querySelectorAll('.language-math');
     if (maths.length) {
         await loadScript('katex');
@@ -290,6 +305,12 @@ window.editorApi = {
         document.documentElement.dataset.theme = theme;
         const dark = theme === 'dark' || theme === 'midnight';
         vd.setTheme(dark ? 'dark' : 'classic', dark ? 'dark' : 'light', dark ? 'github-dark' : 'github', CDN + '/dist/css/content-theme');
+        // Vditor draws a diagram once, in the theme of the time: draw the shown ones again from their code.
+        ir().querySelectorAll('.vditor-ir__preview > .language-mermaid').forEach(diagram => {
+            diagram.textContent = diagram.closest('[data-type="code-block"]').querySelector('.vditor-ir__marker--pre').textContent;
+            diagram.removeAttribute('data-processed');
+            Vditor.mermaidRender(diagram.parentElement, CDN, vd.vditor.options.theme);
+        });
     },
     setLayout(fontPx, pageWidthPx) {
         document.documentElement.style.setProperty('--font-size', fontPx + 'px');
