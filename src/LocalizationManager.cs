@@ -21,6 +21,7 @@ public static class LocalizationManager
         ("Maximize", "最大化"),
         ("Error", "错误"),
         ("Notice", "提示"),
+        ("Open this file with its default program?", "用默认程序打开此文件？"),
         ("About", "关于"),
         ("A Markdown editor for writing and publishing.", "专注于撰写与发布的 Markdown 编辑器。"),
         ("Website", "官方网站"),

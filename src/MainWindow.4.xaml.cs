@@ -432,8 +432,9 @@ var html = Path.Combine(outDir, "test.html");
             var item = new System.Windows.Controls.MenuItem { Header = itemTitle, IsCheckable = true, IsChecked = target == current };
             item.Click += (_, _) =>
             {
-                // Restore first so a minimised window comes back before it is brought forward.
-                ShowWindowAsync(target, 9); // SW_RESTORE
+                // Restore first so a minimised window comes back before it is brought forward; a
+                // maximised one stays maximised.
+                if (IsIconic(target)) ShowWindowAsync(target, 9); // SW_RESTORE
                 SetForegroundWindow(target);
             };
             menu.Items.Add(item);

@@ -49,6 +49,7 @@ public partial class MainWindow
     [DllImport("user32.dll")] static extern nint GetForegroundWindow();
     [DllImport("user32.dll")] static extern bool SetForegroundWindow(nint hWnd);
     [DllImport("user32.dll")] static extern bool ShowWindowAsync(nint hWnd, int command);
+    [DllImport("user32.dll")] static extern bool IsIconic(nint hWnd);
 
     static readonly Regex MermaidFenceRegex = new(@"^ {0,3}(`{3,}|~{3,})\s*mermaid\b", RegexOptions.Multiline | RegexOptions.IgnoreCase);
     static readonly Regex WordRegex = new(@"\p{IsCJKUnifiedIdeographs}|[^\s\p{IsCJKUnifiedIdeographs}]+");

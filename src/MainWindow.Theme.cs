@@ -41,7 +41,7 @@ public partial class MainWindow
             var target = windowInfo.Handle;
             var display = duplicateTitles.Contains(windowInfo.Title) ? $"{windowInfo.Title} ({windowInfo.Pid})" : windowInfo.Title;
             var item = new MenuItem { Header = display, IsCheckable = true, IsChecked = target == currentHandle };
-            item.Click += (_, _) => { ShowWindowAsync(target, SW_RESTORE); SetForegroundWindow(target); };
+            item.Click += (_, _) => { if (IsIconic(target)) ShowWindowAsync(target, SW_RESTORE); SetForegroundWindow(target); };
             menu.Items.Add(item);
         }
         if (menu.Items.Count == 0) menu.Items.Add(new MenuItem { Header = L("No windows available"), IsEnabled = false });

@@ -24,6 +24,8 @@ public partial class MainWindow
             if (Uri.TryCreate(href, UriKind.Absolute, out var absolute)) target = absolute;
             else if (_currentFile != null && Uri.TryCreate(new Uri(Path.GetFullPath(_currentFile)), href, out var relative)) target = relative;
             if (target == null || (target.Scheme != Uri.UriSchemeHttp && target.Scheme != Uri.UriSchemeHttps && target.Scheme != Uri.UriSchemeMailto && target.Scheme != Uri.UriSchemeFile)) return;
+            // A local file may be a program, so it opens only once the user agrees.
+            if (target.IsFile && ShowLocalizedMessage(L("Open"), L("Open this file with its default program?") + "\n" + target.LocalPath, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             Process.Start(new ProcessStartInfo(target.AbsoluteUri) { UseShellExecute = true });
         }
         catch { /* 操作系统无法识别链接时保留文档不变。 */ }

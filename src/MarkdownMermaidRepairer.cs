@@ -149,6 +149,16 @@ internal static class MarkdownMermaidRepairer
                 }
             }
 
+            // Other fenced blocks are copied whole, as the first pass skips them, so their fences
+            // never pair with a stray one and a Mermaid example inside stays as written.
+            if (AnyFence.IsMatch(line) && !MarkdownShell.IsMatch(line))
+            {
+                var end = SkipFencedBlock(lines, i);
+                output.AddRange(lines[i..end]);
+                i = end;
+                continue;
+            }
+
             output.Add(line);
             i++;
         }

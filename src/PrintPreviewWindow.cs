@@ -159,7 +159,7 @@ internal sealed class PrintPreviewWindow : Window
                 throw new InvalidOperationException("Print preview could not load.");
             }
 
-            await _webView.CoreWebView2.ExecuteScriptAsync("document.fonts.ready.then(() => 'ok')");
+            await _webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", "{\"expression\":\"document.fonts.ready.then(() => 'ok')\",\"awaitPromise\":true}");
             await Task.Delay(200); // let layout/paint settle before printing is allowed
             _printButton.IsEnabled = true;
         }

@@ -32,8 +32,14 @@ public static partial class MediaWikiExporter
             // 围栏代码块
             if (line.TrimStart().StartsWith("```"))
             {
-                // A closing fence flushes the buffer. An unclosed fence at end of input is never
-                // flushed, so its lines are dropped.
+                // A fence closes an open table first, so "|}" comes before the code block.
+                if (inTable)
+                {
+                    output.Add("|}");
+                    inTable = false;
+                }
+                // A closing fence flushes the buffer; an unclosed fence is flushed at the end of
+                // input.
                 if (inFenced)
                 {
                     output.Add($"<syntaxhighlight lang=\"{codeLang}\">");
@@ -184,17 +190,25 @@ public static partial class MediaWikiExporter
             i++;
         }
 
+        if (inFenced)
+        {
+            output.Add($"<syntaxhighlight lang=\"{codeLang}\">");
+            output.Add(string.Join('\n', codeBuffer));
+            output.Add("</syntaxhighlight>");
+        }
         if (inTable) output.Add("|}");
         return string.Join('\n', output);
     }
 
     private static string InlineFormat(string text)
     {
+        // Inline code goes first, its stars and brackets as entities, so the patterns below leave
+        // code as written.
+        text = InlineCodeRegex().Replace(text, m => "<code>" + m.Groups[1].Value.Replace("*", "&#42;").Replace("[", "&#91;") + "</code>");
         // Bold runs before italic so "**x**" is consumed first; italic's lookarounds then keep it
         // off any stray double asterisks.
         text = BoldRegex().Replace(text, "'''$1'''");
         text = ItalicRegex().Replace(text, "''$1''");
-        text = InlineCodeRegex().Replace(text, "<code>$1</code>");
         // Images are replaced before links, since the link pattern would otherwise match the
         // "[alt](src)" part and leave a bare "!".
         text = ImageRegex().Replace(text, "[[File:$2|$1]]");
@@ -202,7 +216,7 @@ public static partial class MediaWikiExporter
         return text;
     }
 
-    [GeneratedRegex(@"^\s*\|[-:|\s]+\|")]
+    [GeneratedRegex(@"^\s*\|[-:|\s]+$")]
     private static partial Regex TableSeparatorRegex();
 
     [GeneratedRegex(@"^(#{1,6})\s+(.*)$")]

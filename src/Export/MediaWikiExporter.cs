@@ -152,6 +152,13 @@ public static partial class MediaWikiExporter
             result.Add(InlineFormat(line));
         }
 
+        // A fence still open at the end writes its code all the same.
+        if (inCode)
+        {
+            result.Add($"<syntaxhighlight lang=\"{codeLang}\">");
+            result.Add(string.Join('\n', codeLines));
+            result.Add("</syntaxhighlight>");
+        }
         if (inTable) result.Add("|}");
         return string.Join('\n', result);
     }
@@ -159,12 +166,13 @@ public static partial class MediaWikiExporter
     /// <summary>替换行内格式</summary>
     private static string InlineFormat(string text)
     {
+        // `code` → <code>, first, with its stars and brackets as entities, so the patterns below
+        // leave code as written
+        text = InlineCodeRegex().Replace(text, m => "<code>" + m.Groups[1].Value.Replace("*", "&#42;").Replace("[", "&#91;") + "</code>");
         // **bold** ** → '''
         text = BoldRegex().Replace(text, "'''$1'''");
         // *italic* * → ''
         text = ItalicRegex().Replace(text, "''$1''");
-        // `code` → <code>
-        text = InlineCodeRegex().Replace(text, "<code>$1</code>");
         // ![alt](url) → [[File:url|alt]]
         text = ImageRegex().Replace(text, "[[File:$2|$1]]");
         // [text](url) → [url text]
@@ -175,7 +183,7 @@ public static partial class MediaWikiExporter
     /// <summary>
     /// Matches rows made only of pipes, dashes, colons and spaces, such as "|---|:--:|".
     /// </summary>
-    [GeneratedRegex(@"^\s*\|[-:|\s]+\|")] private static partial Regex TableSeparatorRegex();
+    [GeneratedRegex(@"^\s*\|[-:|\s]+$")] private static partial Regex TableSeparatorRegex();
     [GeneratedRegex(@"^(#{1,6})\s+(.*)$")] private static partial Regex HeadingRegex();
     [GeneratedRegex(@"^(\s*)[-*+]\s(.*)$")] private static partial Regex UnorderedListRegex();
     [GeneratedRegex(@"^(\s*)\d+\.\s(.*)$")] private static partial Regex OrderedListRegex();

@@ -57,7 +57,7 @@ public static class PdfExporter
                 throw new TimeoutException("打印页面加载超时，请重试");
 
             // 字体加载就绪
-            await webView.CoreWebView2.ExecuteScriptAsync("document.fonts.ready.then(() => 'ok')");
+            await webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", "{\"expression\":\"document.fonts.ready.then(() => 'ok')\",\"awaitPromise\":true}");
             // A short extra wait after fonts report ready, before the page is printed.
             await Task.Delay(200);
 

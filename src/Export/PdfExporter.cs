@@ -54,7 +54,7 @@ public static class PdfExporter
             if (done != loaded.Task) throw new TimeoutException("打印页面加载超时，请重试");
 
             // Wait for fonts/KaTeX before printing
-            await webView.CoreWebView2.ExecuteScriptAsync("document.fonts.ready.then(() => 'ok')");
+            await webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", "{\"expression\":\"document.fonts.ready.then(() => 'ok')\",\"awaitPromise\":true}");
             await Task.Delay(200);
 
             var settings = webView.CoreWebView2.Environment.CreatePrintSettings();

@@ -60,8 +60,6 @@ internal static class VisioObjectEmbedder
             "AldaDexVisio_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(stagingDirectory);
         var stagedDocx = Path.Combine(stagingDirectory, "document.docx");
-        // All work happens on a copy in a unique temp folder, which the finally block deletes.
-        File.Copy(docxPath, stagedDocx);
 
         object? visio = null;
         object? word = null;
@@ -70,6 +68,8 @@ internal static class VisioObjectEmbedder
 
         try
         {
+            // All work happens on a copy in a unique temp folder, which the finally block deletes.
+            File.Copy(docxPath, stagedDocx);
             visio = Activator.CreateInstance(visioType)!;
             dynamic dynamicVisio = visio;
             dynamicVisio.Visible = false;

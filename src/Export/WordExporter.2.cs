@@ -219,8 +219,9 @@ public static partial class WordExporter
                 }
                 else
                 {
-                    // Multi-line
+                    // Multi-line; text after the opening "$$" is its first line
                     var mathLines = new List<string>();
+                    if (!trimmed.EndsWith("$$")) mathLines.Add(trimmed[2..]);
                     i++;
                     // The block ends at the next line that starts with "$$". If there is none, it
                     // takes every remaining line.
@@ -818,7 +819,13 @@ public static partial class WordExporter
         if (colSpan > 1) properties.Append(new GridSpan { Val = colSpan });
         if (merge is not null) properties.Append(new VerticalMerge { Val = merge.Value });
         var paragraph = new Paragraph();
-        AddFormattedRunToCell(paragraph, text);
+        // A <br> came through as "\n", so the lines are kept apart by a line break.
+        var cellLines = text.Split('\n');
+        for (int k = 0; k < cellLines.Length; k++)
+        {
+            if (k > 0) paragraph.Append(new Run(new Break()));
+            AddFormattedRunToCell(paragraph, cellLines[k]);
+        }
         return new TableCell(properties, paragraph);
     }
 

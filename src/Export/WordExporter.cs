@@ -189,6 +189,8 @@ public static partial class WordExporter
                     i++; continue;
                 }
                 var mathLines = new List<string>();
+                // Text after an opening "$$" is the block's first line.
+                if (!stripped.EndsWith("$$")) mathLines.Add(stripped[2..]);
                 i++;
                 // Any line starting with $$ closes the block. Without one, every remaining line
                 // becomes math.
@@ -690,7 +692,13 @@ public static partial class WordExporter
         if (colSpan > 1) properties.Append(new GridSpan { Val = colSpan });
         if (merge.HasValue) properties.Append(new VerticalMerge { Val = merge.Value });
         var paragraph = new Paragraph();
-        AddFormattedRunToCell(paragraph, text);
+        // A <br> came through as "\n", so the lines are kept apart by a line break.
+        var cellLines = text.Split('\n');
+        for (int k = 0; k < cellLines.Length; k++)
+        {
+            if (k > 0) paragraph.Append(new Run(new Break()));
+            AddFormattedRunToCell(paragraph, cellLines[k]);
+        }
         return new TableCell(properties, paragraph);
     }
 

@@ -17,6 +17,17 @@ public class MarkdownMermaidRepairerTests
     }
 
     [Fact]
+    public void CodeBlocksBelowABrokenBlockKeepTheirFences()
+    {
+        // A code block's closing fence and the next bare opener are not a stray pair.
+        var md = "```mermaid\ngraph TD\n```\nA-->B\n```\n```\n## Next\n```js\nx\n```\n```\nplain\n```\n";
+
+        Assert.Equal(
+            "```mermaid\ngraph TD\nA-->B\n```\n\n## Next\n```js\nx\n```\n```\nplain\n```\n",
+            MarkdownMermaidRepairer.Repair(md));
+    }
+
+    [Fact]
     public void QuadrantChartQuotesNonAsciiNames()
     {
         var md = "```mermaid\nquadrantChart\n  x-axis 低-->高\n  quadrant-1 扩展\n  产品A: [0.3, 0.6]\n  Item B: [0.5, 0.5]\n```\n";

@@ -95,6 +95,14 @@ public class WordExportTests
     }
 
     [Fact]
+    public void DisplayMath_FormulaOnTheOpeningLineStaysInTheBlock()
+    {
+        var math = Assert.Single(Export("$$\\frac{a}{b}\n+ c\n$$").Descendants<OfficeMath>());
+        Assert.Single(math.Descendants<DocumentFormat.OpenXml.Math.Fraction>());
+        Assert.EndsWith("+c", math.InnerText);
+    }
+
+    [Fact]
     public void Highlighter_BlockCommentKeepsItsColourOnTheNextLine()
     {
         var highlighter = new CodeHighlighter("c");
