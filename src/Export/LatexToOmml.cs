@@ -383,7 +383,7 @@ public static class LatexToOmml
 
         private bool LookingAt(string text) => string.CompareOrdinal(source, _pos, text, 0, text.Length) == 0;
 
-        /// <summary>True at \name not followed by another letter, so \in is not read as \int.</summary>
+        /// <summary>True at \name not followed by another letter, so \intercal is not read as \int.</summary>
         private bool LookingAtCommand(string name) =>
             LookingAt("\\" + name) &&
             (_pos + name.Length + 1 >= source.Length || !char.IsAsciiLetter(source[_pos + name.Length + 1]));

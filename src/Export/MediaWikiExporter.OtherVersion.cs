@@ -150,9 +150,9 @@ public static partial class MediaWikiExporter
             {
                 // Two leading spaces make one nesting level, so four spaces give "***"; an odd
                 // space is dropped by the integer division.
-                int indent = um.Groups[1].Value.Length / 2;
+                int level = um.Groups[1].Value.Length / 2;
                 string content = InlineFormat(um.Groups[2].Value);
-                output.Add(new string('*', indent + 1) + " " + content);
+                output.Add(new string('*', level + 1) + " " + content);
                 i++;
                 continue;
             }
@@ -161,9 +161,9 @@ public static partial class MediaWikiExporter
             var om = OrderedListRegex().Match(line);
             if (om.Success)
             {
-                int indent = om.Groups[1].Value.Length / 2;
+                int level = om.Groups[1].Value.Length / 2;
                 string content = InlineFormat(om.Groups[2].Value);
-                output.Add(new string('#', indent + 1) + " " + content);
+                output.Add(new string('#', level + 1) + " " + content);
                 i++;
                 continue;
             }

@@ -25,10 +25,9 @@ public static partial class MediaWikiExporter
                 if (inTable) { result.Add("|}"); inTable = false; }
                 if (!inCode)
                 {
-                    var trimmed = line.Trim();
                     // Text after the fence becomes the language, so "```python" gives "python" and
                     // a bare fence gives an empty lang attribute.
-                    codeLang = trimmed[3..].Trim();
+                    codeLang = line.Trim()[3..].Trim();
                     inCode = true;
                 }
                 else
@@ -117,9 +116,9 @@ public static partial class MediaWikiExporter
             {
                 // Two spaces of indent per level: four spaces give "***", while a single tab
                 // counts as one character and stays at level zero.
-                var indent = ulMatch.Groups[1].Value.Length / 2;
+                var level = ulMatch.Groups[1].Value.Length / 2;
                 var text = InlineFormat(ulMatch.Groups[2].Value);
-                result.Add(new string('*', indent + 1) + " " + text);
+                result.Add(new string('*', level + 1) + " " + text);
                 continue;
             }
 
@@ -127,9 +126,9 @@ public static partial class MediaWikiExporter
             var olMatch = OrderedListRegex().Match(line);
             if (olMatch.Success)
             {
-                var indent = olMatch.Groups[1].Value.Length / 2;
+                var level = olMatch.Groups[1].Value.Length / 2;
                 var text = InlineFormat(olMatch.Groups[2].Value);
-                result.Add(new string('#', indent + 1) + " " + text);
+                result.Add(new string('#', level + 1) + " " + text);
                 continue;
             }
 

@@ -6,8 +6,7 @@ using System.Windows;
 namespace MDEditor.Export;
 
 /// <summary>
-/// PDF export via hidden WebView2.
-/// Only requirement: md → html → PDF (hidden, no UI).
+/// PDF export via hidden WebView2: the exported HTML page is printed to PDF, with no UI shown.
 /// </summary>
 public static class PdfExporter
 {
@@ -15,14 +14,14 @@ public static class PdfExporter
     public static async Task ExportAsync(string bodyHtml, string title, string pdfPath,
         CoreWebView2Environment env, string? localDir = null)
     {
-        // 1. Write complete HTML served via virtual host
+        // Write the complete HTML page, served via a virtual host
         var tempDir = Path.Combine(Path.GetTempPath(), "mdeditor_print_" + Guid.NewGuid().ToString("N"));
         // A fresh folder per call keeps concurrent exports from sharing one print.html.
         Directory.CreateDirectory(tempDir);
         var htmlPath = Path.Combine(tempDir, "print.html");
         HtmlExporter.WriteHtml(bodyHtml, title, htmlPath);
 
-        // 2. Offscreen host window (must not be zero-size: WebView2 needs a real surface
+        // Offscreen host window (must not be zero-size: WebView2 needs a real surface
         //    to rasterize, especially for SVG/KaTeX content)
         var host = new Window
         {

@@ -70,11 +70,11 @@ internal static class VisioObjectEmbedder
         {
             // All work happens on a copy in a unique temp folder, which the finally block deletes.
             File.Copy(docxPath, stagedDocx);
-            visio = Activator.CreateInstance(visioType)!;
+            visio = Activator.CreateInstance(visioType);
             dynamic dynamicVisio = visio;
             dynamicVisio.Visible = false;
 
-            var inserted = new List<(int Index, string Name)>();
+            var convertedDiagrams = new List<(int Number, string VsdxPath)>();
             for (var index = 0; index < svgDiagrams.Count; index++)
             {
                 // Blank entries are skipped, but the numbering still uses the list position, so a
@@ -89,8 +89,7 @@ internal static class VisioObjectEmbedder
                     PrepareSequenceArrows(svgDiagrams[index]);
                 File.WriteAllText(svgPath, sanitizedSvg);
 
-                dynamic documents = dynamicVisio.Documents;
-                visioDocument = documents.Add("");
+                visioDocument = dynamicVisio.Documents.Add("");
                 dynamic dynamicVisioDocument = visioDocument;
                 dynamic page = dynamicVisioDocument.Pages[1];
                 var imported = page.Import(svgPath);
@@ -101,7 +100,7 @@ internal static class VisioObjectEmbedder
                 dynamicVisioDocument.Close();
                 Marshal.FinalReleaseComObject(visioDocument);
                 visioDocument = null;
-                inserted.Add((index + 1, vsdxPath));
+                convertedDiagrams.Add((index + 1, vsdxPath));
             }
 
             // Visio is shut down before Word starts, so the two applications are never open at the
@@ -110,28 +109,26 @@ internal static class VisioObjectEmbedder
             Marshal.FinalReleaseComObject(visio);
             visio = null;
             // If every entry was blank, the export reports Unavailable and Word is never started.
-            if (inserted.Count == 0)
+            if (convertedDiagrams.Count == 0)
                 return Result.Unavailable;
 
-            word = Activator.CreateInstance(wordType)!;
+            word = Activator.CreateInstance(wordType);
             dynamic dynamicWord = word;
             dynamicWord.Visible = false;
             dynamicWord.DisplayAlerts = 0;
-            dynamic docs = dynamicWord.Documents;
-            document = docs.Open(stagedDocx);
+            document = dynamicWord.Documents.Open(stagedDocx);
             dynamic dynamicDocument = document;
 
             var embeddedCount = 0;
             // Bookmarks are filled from the last diagram back to the first, so each insertion only
             // shifts text after bookmarks that have already been used.
-            for (var index = inserted.Count - 1; index >= 0; index--)
+            for (var index = convertedDiagrams.Count - 1; index >= 0; index--)
             {
-                var (diagramId, vsdxPath) = inserted[index];
+                var (diagramId, vsdxPath) = convertedDiagrams[index];
                 var bookmark = "wx_mermaid_" + diagramId;
-                dynamic bookmarks = dynamicDocument.Bookmarks;
                 // A missing bookmark aborts the whole export, so the original file is only
                 // overwritten when every converted diagram found its place.
-                if (!(bool)bookmarks.Exists(bookmark))
+                if (!(bool)dynamicDocument.Bookmarks.Exists(bookmark))
                     throw new InvalidOperationException(
                         "Word bookmark missing: " + bookmark);
 
@@ -144,7 +141,7 @@ internal static class VisioObjectEmbedder
                 embeddedCount++;
             }
 
-            if (embeddedCount != inserted.Count)
+            if (embeddedCount != convertedDiagrams.Count)
                 throw new InvalidOperationException(
                     "Visio object count mismatch");
 

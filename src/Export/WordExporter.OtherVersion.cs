@@ -610,8 +610,7 @@ public static partial class WordExporter
             orderedCounters[level] = orderedCounters.GetValueOrDefault(level) + 1;
             foreach (int key in orderedCounters.Keys.Where(k => k > level).ToList())
                 orderedCounters.Remove(key);
-            var num = orderedCounters[level];
-            prefix = num + ". ";
+            prefix = orderedCounters[level] + ". ";
         }
         else
         {
@@ -742,7 +741,7 @@ public static partial class WordExporter
         int maxColumns = rows.Max(row => row.Sum(cell => cell.Colspan));
         // 9000 twips are shared evenly with a floor of 1200. For example, 3 columns get 3000 each
         // and 10 columns get 1200 each.
-        int width = Math.Max(1200, 9000 / maxColumns);
+        int columnWidth = Math.Max(1200, 9000 / maxColumns);
         var table = new Table(
             new TableProperties(
                 new TableWidth { Width = "5000", Type = TableWidthUnitValues.Pct },
@@ -755,7 +754,7 @@ public static partial class WordExporter
                     new InsideVerticalBorder { Val = BorderValues.Single, Size = 4 }
                 )
             ),
-            new TableGrid(Enumerable.Range(0, maxColumns).Select(_ => new GridColumn { Width = width.ToString() }))
+            new TableGrid(Enumerable.Range(0, maxColumns).Select(_ => new GridColumn { Width = columnWidth.ToString() }))
         );
 
         // Keyed by the start column of a rowspan cell, each entry holds how many rows below still
@@ -773,7 +772,7 @@ public static partial class WordExporter
                     // A merged cell's vertical content is carried by the
                     // originating vMerge restart cell above it. Continue cells
                     // are intentionally empty, avoiding duplicated text.
-                    row.Append(MakeHtmlCell("", merge.Colspan, MergedCellValues.Continue, width));
+                    row.Append(MakeHtmlCell("", merge.Colspan, MergedCellValues.Continue, columnWidth));
                     // The entry is removed once the last covered row has been written. A rowspan
                     // of 3 yields one restart cell and two continue cells.
                     if (merge.Remaining == 1) activeMerges.Remove(column);
@@ -787,7 +786,7 @@ public static partial class WordExporter
                 var cell = sourceRow[sourceCell++];
                 // Clamp the colspan so a cell never runs past the last grid column.
                 int colSpan = Math.Min(cell.Colspan, maxColumns - column);
-                row.Append(MakeHtmlCell(cell.Text, colSpan, cell.Rowspan > 1 ? MergedCellValues.Restart : null, width));
+                row.Append(MakeHtmlCell(cell.Text, colSpan, cell.Rowspan > 1 ? MergedCellValues.Restart : null, columnWidth));
                 if (cell.Rowspan > 1) activeMerges[column] = (cell.Rowspan - 1, colSpan);
                 column += colSpan;
             }
@@ -810,10 +809,10 @@ public static partial class WordExporter
         return m.Success && int.TryParse(m.Groups[1].Value, out var value) ? value : 1;
     }
 
-    private static TableCell MakeHtmlCell(string text, int colSpan, MergedCellValues? merge, int width)
+    private static TableCell MakeHtmlCell(string text, int colSpan, MergedCellValues? merge, int columnWidth)
     {
         var properties = new TableCellProperties(
-            new TableCellWidth { Width = (width * colSpan).ToString(), Type = TableWidthUnitValues.Dxa });
+            new TableCellWidth { Width = (columnWidth * colSpan).ToString(), Type = TableWidthUnitValues.Dxa });
         // Both the cell width and the gridSpan grow with colSpan. A cell spanning 2 columns at
         // width 3000 is 6000 twips wide.
         if (colSpan > 1) properties.Append(new GridSpan { Val = colSpan });

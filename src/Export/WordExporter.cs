@@ -300,9 +300,9 @@ public static partial class WordExporter
     /// </summary>
     private static int GetHeadingLevel(string line)
     {
-        for (int l = 1; l <= 6; l++)
+        for (int level = 1; level <= 6; level++)
         {
-            if (line.StartsWith(new string('#', l) + " ")) return l;
+            if (line.StartsWith(new string('#', level) + " ")) return level;
         }
         return 0;
     }
@@ -336,8 +336,8 @@ public static partial class WordExporter
                 continue;
             }
 
-            int l = GetHeadingLevel(line);
-            if (l > 0) headings.Add((l, line[(l + 1)..], headings.Count + 1));
+            int level = GetHeadingLevel(line);
+            if (level > 0) headings.Add((level, line[(level + 1)..], headings.Count + 1));
         }
         return headings;
     }
@@ -531,8 +531,7 @@ public static partial class WordExporter
             // Remove deeper-level counters so numbering restarts after returning
             var staleKeys = orderedCounters.Keys.Where(k => k > level).ToList();
             foreach (var k in staleKeys) orderedCounters.Remove(k);
-            int num = orderedCounters[level];
-            prefix = num + ". ";
+            prefix = orderedCounters[level] + ". ";
         }
         else
         {
@@ -609,10 +608,10 @@ public static partial class WordExporter
                 int nextPos = text.Length;
                 foreach (var (_, containsRgx, _) in patterns)
                 {
-                    var nm = containsRgx.Match(remaining);
-                    // nm.Index is relative to remaining, so pos is added back to get an index into
+                    var nextMatch = containsRgx.Match(remaining);
+                    // nextMatch.Index is relative to remaining, so pos is added back to get an index into
                     // text.
-                    if (nm.Success) nextPos = Math.Min(nextPos, pos + nm.Index);
+                    if (nextMatch.Success) nextPos = Math.Min(nextPos, pos + nextMatch.Index);
                 }
                 paragraph.Append(new Run(MakeText(text[pos..nextPos])));
                 pos = nextPos;
@@ -628,7 +627,7 @@ public static partial class WordExporter
             .Select(row => Regex.Matches(row.Groups[1].Value, @"<t[dh]\b([^>]*)>(.*?)</t[dh]>", RegexOptions.Singleline | RegexOptions.IgnoreCase)
                 .Select(cell => (
                     Text: WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(cell.Groups[2].Value, @"<br\s*/?>", "\n", RegexOptions.IgnoreCase), "<[^>]+>", "")).Trim(),
-                    Span: Math.Max(1, ParseHtmlSpan(cell.Groups[1].Value, "colspan")),
+                    ColSpan: Math.Max(1, ParseHtmlSpan(cell.Groups[1].Value, "colspan")),
                     RowSpan: Math.Max(1, ParseHtmlSpan(cell.Groups[1].Value, "rowspan"))))
                 .ToList())
             .Where(row => row.Count > 0)
@@ -636,36 +635,36 @@ public static partial class WordExporter
         if (rows.Count == 0) return;
         // Grid columns come from the widest row counting colspans, e.g. cells spanning 2 and 1
         // give 3.
-        int tableWidth = rows.Max(row => row.Sum(cell => cell.Span));
+        int columnCount = rows.Max(row => row.Sum(cell => cell.ColSpan));
         // Twips per column: 9000 / 3 = 3000, while 9000 / 10 = 900 is raised to 1200.
-        int width = Math.Max(1200, 9000 / tableWidth);
+        int columnWidth = Math.Max(1200, 9000 / columnCount);
         var table = new Table(GridTableProperties());
-        table.Append(new TableGrid(Enumerable.Range(0, tableWidth).Select(_ => new GridColumn { Width = width.ToString() })));
+        table.Append(new TableGrid(Enumerable.Range(0, columnCount).Select(_ => new GridColumn { Width = columnWidth.ToString() })));
 
         // Keyed by starting column. Holds how many more rows a rowspan covers and its colspan.
-        var activeSpans = new Dictionary<int, (int Remaining, int Span)>();
+        var activeSpans = new Dictionary<int, (int Remaining, int ColSpan)>();
         foreach (var row in rows)
         {
             var tableRow = new TableRow();
             int column = 0;
             int sourceIndex = 0;
-            while (column < tableWidth && (sourceIndex < row.Count || activeSpans.Count > 0))
+            while (column < columnCount && (sourceIndex < row.Count || activeSpans.Count > 0))
             {
                 if (activeSpans.TryGetValue(column, out var active))
                 {
                     // A continuation cell of the same width extends the vertical merge into this
                     // row.
-                    tableRow.Append(MakeHtmlCell("", active.Span, MergedCellValues.Continue, width));
+                    tableRow.Append(MakeHtmlCell("", active.ColSpan, MergedCellValues.Continue, columnWidth));
                     if (active.Remaining == 1) activeSpans.Remove(column);
-                    else activeSpans[column] = (active.Remaining - 1, active.Span);
-                    column += active.Span;
+                    else activeSpans[column] = (active.Remaining - 1, active.ColSpan);
+                    column += active.ColSpan;
                 }
                 else if (sourceIndex < row.Count)
                 {
                     var cell = row[sourceIndex++];
                     // Clamped to the grid, e.g. colspan 5 at column 2 of a 4-wide table becomes 2.
-                    int span = Math.Min(cell.Span, tableWidth - column);
-                    tableRow.Append(MakeHtmlCell(cell.Text, span, cell.RowSpan > 1 ? MergedCellValues.Restart : null, width));
+                    int span = Math.Min(cell.ColSpan, columnCount - column);
+                    tableRow.Append(MakeHtmlCell(cell.Text, span, cell.RowSpan > 1 ? MergedCellValues.Restart : null, columnWidth));
                     if (cell.RowSpan > 1) activeSpans[column] = (cell.RowSpan - 1, span);
                     column += span;
                 }
@@ -685,10 +684,10 @@ public static partial class WordExporter
         return match.Success && int.TryParse(match.Groups[1].Value, out int value) ? value : 1;
     }
 
-    private static TableCell MakeHtmlCell(string text, int colSpan, MergedCellValues? merge, int width)
+    private static TableCell MakeHtmlCell(string text, int colSpan, MergedCellValues? merge, int columnWidth)
     {
         // Cell width in twips is column width times span, e.g. 3000 x 2 = 6000.
-        var properties = new TableCellProperties(new TableCellWidth { Width = (width * colSpan).ToString(), Type = TableWidthUnitValues.Dxa });
+        var properties = new TableCellProperties(new TableCellWidth { Width = (columnWidth * colSpan).ToString(), Type = TableWidthUnitValues.Dxa });
         if (colSpan > 1) properties.Append(new GridSpan { Val = colSpan });
         if (merge.HasValue) properties.Append(new VerticalMerge { Val = merge.Value });
         var paragraph = new Paragraph();
