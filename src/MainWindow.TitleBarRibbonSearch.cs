@@ -83,19 +83,19 @@ namespace MDEditor {
                 }
                 return;
             }
-            System.Windows.Point point = this.PointToScreen(e.GetPosition(this));
-            if (((System.Math.Abs((point.X - start.X)) < System.Windows.SystemParameters.MinimumHorizontalDragDistance) 
-                        && (System.Math.Abs((point.Y - start.Y)) < System.Windows.SystemParameters.MinimumVerticalDragDistance))) {
+            System.Windows.Point current = this.PointToScreen(e.GetPosition(this));
+            if (((System.Math.Abs((current.X - start.X)) < System.Windows.SystemParameters.MinimumHorizontalDragDistance) 
+                        && (System.Math.Abs((current.Y - start.Y)) < System.Windows.SystemParameters.MinimumVerticalDragDistance))) {
                 return;
             }
             this._maximizedDragStart = null;
             double restoredWidth = this.RestoreBounds.Width;
             this.WindowState = System.Windows.WindowState.Normal;
-            System.Windows.Point point2 = this.PointFromScreen(point);
+            System.Windows.Point pointer = this.PointFromScreen(current);
             double left = this.Left;
             double top = this.Top;
-            this.Left = (left + (point2.X - (restoredWidth * this._maximizedDragFraction)));
-            this.Top = (top + (point2.Y - this._maximizedDragTitleOffset));
+            this.Left = (left + (pointer.X - (restoredWidth * this._maximizedDragFraction)));
+            this.Top = (top + (pointer.Y - this._maximizedDragTitleOffset));
             this.TitleBar.ReleaseMouseCapture();
             try {
                 this.DragMove();
@@ -232,9 +232,9 @@ namespace MDEditor {
         }
         
         private void OnRibbonTabDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) {
-            System.Windows.DependencyObject cursor = e.OriginalSource as System.Windows.DependencyObject;
-            if (((cursor != null) 
-                        && IsWithinTabItem(cursor))) {
+            System.Windows.DependencyObject source = e.OriginalSource as System.Windows.DependencyObject;
+            if (((source != null) 
+                        && IsWithinTabItem(source))) {
                 this.SetRibbonCollapsed((this._ribbonCollapsed == false));
             }
         }
@@ -304,9 +304,8 @@ namespace MDEditor {
         private void OnWindowDeactivated(object sender, System.EventArgs e) {
             this.CloseTransientRibbon();
             this.Dispatcher.BeginInvoke(new Action(() => {
-                ReplaceToolWindow replaceWindow = this._replaceWindow;
-                if (((replaceWindow == null) 
-                            || (replaceWindow.IsVisible == false))) {
+                if (((this._replaceWindow == null) 
+                            || (this._replaceWindow.IsVisible == false))) {
                     return;
                 }
                 GetWindowThreadProcessId(GetForegroundWindow(), out uint processId);
@@ -437,20 +436,9 @@ namespace MDEditor {
                     count = System.Text.Json.JsonSerializer.Deserialize<int>(jsonResult);
                 }
             }
-            string title = this.L("Replace all");
-            string message = string.Format(this.L("Replaced {0} occurrence(s)."), count);
-            System.Windows.MessageBoxButton buttons = System.Windows.MessageBoxButton.OK;
-            System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.Information;
-            ReplaceToolWindow _replaceWindow = this._replaceWindow;
-            Window owner;
-            if (((_replaceWindow != null) 
-                        && _replaceWindow.IsVisible)) {
-                owner = _replaceWindow;
-            }
-            else {
-                owner = this;
-            }
-            this.ShowLocalizedMessage(title, message, buttons, image, owner);
+            this.ShowLocalizedMessage(this.L("Replace all"), string.Format(this.L("Replaced {0} occurrence(s)."), count),
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information,
+                this._replaceWindow?.IsVisible == true ? this._replaceWindow : this);
         }
         
         private void OnTopSearchKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {

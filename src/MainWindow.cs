@@ -172,8 +172,7 @@ public partial class MainWindow : Window
 
     private void InitializeShortcuts(){
         foreach(var (key,tab) in new (Key,int)[]{(Key.F,0),(Key.H,1),(Key.I,2),(Key.V,3),(Key.S,4),(Key.L,5)}){
-            int targetTab=tab;
-            InputBindings.Add(new KeyBinding(new RelayCommand(_=>ActivateRibbonTab(targetTab)),key,ModifierKeys.Alt));
+            InputBindings.Add(new KeyBinding(new RelayCommand(_=>ActivateRibbonTab(tab)),key,ModifierKeys.Alt));
         }
         InputBindings.Add(new KeyBinding(new RelayCommand(o=>_=OnControlNewAsync()),Key.N,ModifierKeys.Control));
         InputBindings.Add(new KeyBinding(new RelayCommand(o=>_=CloseCurrentDocumentAsync()),Key.W,ModifierKeys.Control));
@@ -281,7 +280,7 @@ public partial class MainWindow : Window
                 UpdateOutline(headings);
                 break;
             case "toggleSource":
-                Dispatcher.Invoke(new Action(ToggleSourceMode));
+                Dispatcher.Invoke(ToggleSourceMode);
                 break;
             case "newWindow":
                 OnControlNewAsync();
