@@ -181,7 +181,7 @@ internal static class MarkdownMermaidRepairer
 
     private static BlockScan CollectBlock(string[] lines, int start)
     {
-        var top = new BlockScan();
+        var scan = new BlockScan();
 
         // Head: blanks + diagram lines before the first fence-ish line.
         var i = start + 1;
@@ -192,12 +192,12 @@ internal static class MarkdownMermaidRepairer
             if (BareFence.IsMatch(line)) { break; }
             // An info fence (another mermaid opener included) or a Markdown prose line ends an
             // unclosed block. End points at that line so the caller still processes it.
-            if (IsInfoFence(line) || IsHardStop(line)) { top.End = i; return top; }
-            top.Content.Add(line.TrimEnd());
+            if (IsInfoFence(line) || IsHardStop(line)) { scan.End = i; return scan; }
+            scan.Content.Add(line.TrimEnd());
             i++;
         }
         // With no bare fence at all, the block runs to the end of the document.
-        if (i >= lines.Length) { top.End = i; return top; }
+        if (i >= lines.Length) { scan.End = i; return scan; }
 
         // Walk the lines below the first bare fence; the block counts as broken
         // only when two bare fences follow each other there.
@@ -233,16 +233,16 @@ internal static class MarkdownMermaidRepairer
         {
             // Without a pair, the first bare fence was the real close and the lines below it are
             // left to the caller.
-            top.End = i + 1;
-            return top;
+            scan.End = i + 1;
+            return scan;
         }
 
-        top.Broken = true;
+        scan.Broken = true;
         // In a broken block, the non-blank, non-fence lines below the first fence, up to the stop
         // line, are pulled into the diagram.
-        top.Content.AddRange(pending);
-        top.End = end;
-        return top;
+        scan.Content.AddRange(pending);
+        scan.End = end;
+        return scan;
     }
 
     private static int NextNonBlank(string[] lines, int i)

@@ -107,9 +107,9 @@ public static class UpdateChecker
         var json = await Http.GetStringAsync(CheckUrl);
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
-        var vs = root.TryGetProperty("version", out var v) ? v.GetString() : null;
-        var notes = root.TryGetProperty("releaseNotes", out var n) ? n.GetString() : "";
-        return new UpdateInfo(vs, notes ?? "");
+        var version = root.TryGetProperty("version", out var versionValue) ? versionValue.GetString() : null;
+        var notes = root.TryGetProperty("releaseNotes", out var notesValue) ? notesValue.GetString() : "";
+        return new UpdateInfo(version, notes ?? "");
     }
 
     public static string CurrentVersionString()
@@ -121,8 +121,8 @@ public static class UpdateChecker
         if (!string.IsNullOrEmpty(info))
         {
             // Strip any suffix after '+' or '-' (e.g. "1.13.0+48f40583ab...").
-            var plus = info.IndexOfAny(['+', '-']);
-            return plus > 0 ? info[..plus] : info;
+            var suffixStart = info.IndexOfAny(['+', '-']);
+            return suffixStart > 0 ? info[..suffixStart] : info;
         }
         return asm.GetName().Version?.ToString() ?? "1.0.0.0";
     }
