@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace MDEditor {
     using System;
     using System.Collections.Generic;
@@ -15,10 +13,7 @@ namespace MDEditor {
     using Microsoft.Web.WebView2.Wpf;
     
     
-    /// <summary>
-    /// MainWindow
-    /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class MainWindow {
         
         private async void OnBackstageRecentDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) {
             if ((e.OriginalSource is System.Windows.DependencyObject source)) {
@@ -535,5 +530,3 @@ namespace MDEditor {
         }
     }
 }
-
-#pragma warning restore 1591
