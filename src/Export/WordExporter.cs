@@ -609,8 +609,8 @@ public static partial class WordExporter
                 foreach (var (_, containsRgx, _) in patterns)
                 {
                     var nextMatch = containsRgx.Match(remaining);
-                    // nextMatch.Index is relative to remaining, so pos is added back to get an index into
-                    // text.
+                    // nextMatch.Index is relative to remaining, so pos is added back to get an index
+                    // into text.
                     if (nextMatch.Success) nextPos = Math.Min(nextPos, pos + nextMatch.Index);
                 }
                 paragraph.Append(new Run(MakeText(text[pos..nextPos])));
